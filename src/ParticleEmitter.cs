@@ -1,0 +1,198 @@
+using System;
+using SlimDX;
+using SlimDX.Direct3D10;
+using System.Runtime.InteropServices;
+using System.Collections.Generic;
+using System.Timers;
+using Buffer = SlimDX.Direct3D10.Buffer;
+
+namespace SoundJet
+{
+    /// <summary>
+    /// Camera-facing quads spawned over time. Each particle has its own transform and opacity.
+    /// </summary>
+    public class ParticleEmitter : SimpleModel
+    {
+        // Textures
+        private Texture2D opacityTexture;
+        private EffectResourceVariable svOpacityTexture;
+        private ShaderResourceView opacityTextureView;
+
+        List<Particle> particles = new List<Particle>();
+        /// <summary>
+        /// Spawning stops once this many particles exist.
+        /// </summary>
+        const int N = 200;
+        Random r = new Random();
+        int randomSeed;
+
+        Timer t = new Timer();
+
+        EffectScalarVariable svParticleOpacity;
+
+        /// <summary>
+        /// The emitter is placed by setting mInitial to the position, which replaces any earlier
+        /// value.
+        /// </summary>
+        public ParticleEmitter(Device device, Effect effect, string uri, Vector3 pos, int seed) : base(device, effect, uri)
+        {
+            mInitial = Matrix.Translation(pos);
+            randomSeed = seed;
+            LoadTexture();
+            DefineMesh();
+
+            svParticleOpacity = effect.GetVariableByName("particleOpacity").AsScalar();
+
+            // Spawn delay is random, from 10 to 99 ms.
+            t.Interval = r.Next(10, 100);
+            t.Elapsed += new System.Timers.ElapsedEventHandler(OnParticleTimer);
+            t.Start();
+        }
+
+        private void LoadTexture()
+        {
+            try
+            {
+                // opacit
+                this.svOpacityTexture = this.effect.GetVariableByName("opacityTexture").AsResource();
+                this.opacityTexture = Texture2D.FromFile(this.device, "Textures/" + uri + "_opacity.png");
+                this.opacityTextureView = new ShaderResourceView(this.device, this.opacityTexture);
+            }
+            catch (Exception e)
+            {
+                Console.WriteLine("Textur nicht auffindbar: " + uri + " - " + e.Message);
+            }
+        }
+
+        /// <summary>
+        /// Runs on a thread-pool thread, concurrently with Update and Render, which iterate over
+        /// the same list.
+        /// </summary>
+        private void OnParticleTimer(Object source, ElapsedEventArgs args)
+        {
+            // The seed mixes the emitter's seed with the tick count so that particles differ.
+            particles.Add(new Particle(randomSeed * Environment.TickCount));
+            t.Interval = r.Next(10, 100);
+
+            // Checked only after adding, with equality, so exactly N particles are created.
+            if (particles.Count == N)
+            {
+                t.Stop();
+            }
+        }
+
+        public override void Update(int timePast)
+        {
+            // timePast is handed to each particle unchanged.
+            particles.ForEach(p => p.Update(timePast));
+        }
+
+        public override void Render(Matrix mView, Matrix mProj)
+        {
+            Render(mView, mProj, stdTechnique);
+        }
+
+        public override void Render(Matrix mView, Matrix mProj, string technique)
+        {
+            this.RenderPreparation(technique);
+            
+
+            svOpacityTexture.SetResource(this.opacityTextureView);
+
+            particles.ForEach(p =>
+            {
+                Matrix mWorldAdj = p.mWorld;
+
+                // Billboarding
+                mView.M11 = 1.0f;
+                mView.M12 = 0.0f;
+                mView.M13 = 0.0f;
+                mView.M21 = 0.0f;
+                mView.M22 = 1.0f;
+                mView.M23 = 0.0f;
+
+                svWorldViewProjection.SetMatrix(mWorldAdj * mInitial * mWorld * mView * mProj);
+                svWorldView.SetMatrix(mWorldAdj * mInitial * mWorld * mView);
+                svWorld.SetMatrix(mWorldAdj * mInitial * mWorld);
+                svParticleOpacity.Set(p.opacity);
+
+                effectPass.Apply();
+
+                // Draws six indices, one quad, for each particle.
+                device.DrawIndexed(this.numIndices, 0, 0);
+            });
+        }
+
+        private void DefineMesh()
+        {
+            // One quad: 4 vertices and 2 triangles.
+            this.numIndices = 6;
+            this.numVerts = 4;
+
+            DataStream ibuffer = new DataStream(this.numIndices * Marshal.SizeOf(typeof(Int16)), true, true);
+            DataStream vbuffer = new DataStream(this.numVerts * Marshal.SizeOf(typeof(Vertex)), true, true);
+
+            #region fill vertex buffer
+
+            // Normals are zero because the sprites are not lit.
+            vbuffer.Write(new Vector3(-1, -1, 0));
+            vbuffer.Write(new Vector3(0, 0, 0));
+            vbuffer.Write(new Vector2(0, 1));
+
+            vbuffer.Write(new Vector3(-1, 1, 0));
+            vbuffer.Write(new Vector3(0, 0, 0));
+            vbuffer.Write(new Vector2(0, 0));
+
+            vbuffer.Write(new Vector3(1, 1, 0));
+            vbuffer.Write(new Vector3(0, 0, 0));
+            vbuffer.Write(new Vector2(1, 0));
+
+            vbuffer.Write(new Vector3(1, -1, 0));
+            vbuffer.Write(new Vector3(0, 0, 0));
+            vbuffer.Write(new Vector2(1, 1));
+
+            #endregion
+
+            #region fill index buffer
+
+            // Wound 2-1-0 and 0-3-2, which sets the facing the active cull state keeps.
+            ibuffer.Write((Int16)(2));
+            ibuffer.Write((Int16)(1));
+            ibuffer.Write((Int16)(0));
+
+            ibuffer.Write((Int16)(0));
+            ibuffer.Write((Int16)(3));
+            ibuffer.Write((Int16)(2));
+
+            #endregion
+
+            // reset buffer position
+            ibuffer.Position = 0;
+            vbuffer.Position = 0;
+
+            BufferDescription bd;
+
+            // create vertex buffer description and buffer
+            bd = new BufferDescription();
+            bd.BindFlags = BindFlags.VertexBuffer;
+            bd.CpuAccessFlags = CpuAccessFlags.None;
+            bd.OptionFlags = ResourceOptionFlags.None;
+            bd.SizeInBytes = this.numVerts * Marshal.SizeOf(typeof(Vertex));
+            bd.Usage = ResourceUsage.Default;
+            this.vertexBuffer = new Buffer(this.device, vbuffer, bd);
+
+            vbuffer.Close();
+
+            // create index buffer description and buffer
+            bd = new BufferDescription();
+            bd.BindFlags = BindFlags.IndexBuffer;
+            bd.CpuAccessFlags = CpuAccessFlags.None;
+            bd.OptionFlags = ResourceOptionFlags.None;
+            bd.SizeInBytes = this.numIndices * Marshal.SizeOf(typeof(Int16));
+            bd.Usage = ResourceUsage.Default;
+            this.indexBuffer = new Buffer(this.device, ibuffer, bd);
+
+            ibuffer.Close();
+        }
+    }
+}
