@@ -16,5 +16,38 @@ namespace SoundJet {
         float[] intensityImage;
         float[] targetImage;
         float[] histogramImage;
+
+        /// <summary>
+        /// Size of the analysis images in texels: one column a frame, one row a frequency bin.
+        /// </summary>
+        int width = 1024;
+        int height = 512;
+
+        /// <summary>
+        /// Samples a channel in one FFT; its spectrum has fftSize / 2 bins, the window of 512.
+        /// </summary>
+        int fftSize = 1024;
+        float[] fftBuffer;
+        FastFourierTransform fft;
+        /// <summary>
+        /// Samples played when the analysis began; the histogram column counts FFT blocks from it.
+        /// </summary>
+        long previousFrame = 0;
+        /// <summary>
+        /// Spectrum magnitude of a full-scale sine (fftSize / 2), the reference the histogram
+        /// values are scaled by.
+        /// </summary>
+        float power = 512;
+
+        XAudio2 xAudio;
+        SourceVoice sourceVoice;
+        /// <summary>
+        /// Follows the SoundPlayer, which loops.
+        /// </summary>
+        bool musicLoop = true;
+        /// <summary>
+        /// Cleared by voice_StreamEnd when the music ends without looping.
+        /// </summary>
+        bool rendering = true;
     }
 }

@@ -15,7 +15,7 @@ namespace SoundJet
     /// The form owns the Direct3D device, swap chain and all render targets, and renders from the
     /// Application.Idle loop.
     /// </summary>
-    public class MainWindow : System.Windows.Forms.Form
+    public partial class MainWindow : System.Windows.Forms.Form
     {
         /// <summary>
         /// X/Y Size of the reduced viewport used for motion blur
@@ -199,6 +199,7 @@ namespace SoundJet
             Application.Idle += this.OnApplicationIdle;
             this.soundPlayer = new SoundPlayer("Sounds/dangerzone.wav");
             this.soundPlayer.PlayLooping();
+            this.InitializeSound();
         }
 
         /// <summary>
@@ -669,11 +670,13 @@ namespace SoundJet
             if (!doSound && this.isSoundPlaying)
             {
                 this.soundPlayer.Stop();
+                this.sourceVoice.Stop();
                 this.isSoundPlaying = false;
             }
             else if(doSound && !this.isSoundPlaying)
             {
                 this.soundPlayer.PlayLooping();
+                this.sourceVoice.Start();
                 this.isSoundPlaying = true;
             }
         }
@@ -701,7 +704,11 @@ namespace SoundJet
                 // span into UpdateScene as one step.
                 lastTime = Environment.TickCount;
 
-                RenderScene();
+                if (isSoundPlaying)
+                    ProcessSoundFiltering();
+
+                if (rendering)
+                    RenderScene();
 
                 frameCount++;
 
@@ -895,6 +902,7 @@ namespace SoundJet
             {
                 this.components.Dispose();
             }
+            OnDispose(disposing);
 
             base.Dispose(disposing);
         }

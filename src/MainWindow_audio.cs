@@ -8,6 +8,25 @@ using SlimDX;
 namespace SoundJet {
     public partial class MainWindow : Form {
         /// <summary>
+        /// Sets up XAudio2 beside the SoundPlayer: the mastering voice, the music in sourceVoice
+        /// (looping like the SoundPlayer) and the analysis images.
+        /// </summary>
+        private void InitializeSound() {
+            this.xAudio = new XAudio2();
+            new MasteringVoice(this.xAudio);
+            WaveStream wave = new WaveStream("Sounds/dangerzone.wav");
+            this.sourceVoice = new SourceVoice(this.xAudio, wave.Format);
+            this.sourceVoice.SubmitSourceBuffer(new AudioBuffer { AudioData = wave, AudioBytes = (int)wave.Length, LoopCount = XAudio2.LoopInfinite });
+            this.sourceVoice.StreamEnd += voice_StreamEnd;
+            this.sourceVoice.Start();
+
+            this.fftBuffer = new float[this.fftSize / 2];
+            this.histogramImage = new float[this.width * this.height * 4];
+            this.targetImage = new float[this.width * this.height * 4];
+            this.intensityImage = new float[this.width * this.height * 4];
+        }
+
+        /// <summary>
         /// Stops playback at the end of the stream unless the music loops.
         /// </summary>
         /// <param name="sender"></param>

@@ -1,7 +1,9 @@
 using System;
 using SlimDX;
 using SlimDX.Direct3D10;
+using SlimDX.DXGI;
 using System.Runtime.InteropServices;
+using System.Windows.Forms;
 using Buffer = SlimDX.Direct3D10.Buffer;
 
 namespace SoundJet
@@ -24,8 +26,11 @@ namespace SoundJet
         /// Model-space correction applied before mWorld in every world matrix; subclasses adjust it
         /// in their constructors.
         /// </summary>
-        protected Matrix mInitial = Matrix.Identity;
-        protected Matrix mWorld = Matrix.Identity;
+        public Matrix mInitial = Matrix.Identity;
+        /// <summary>
+        /// World, view and projection matrix
+        /// </summary>
+        public Matrix mWorld = Matrix.Identity, mView = Matrix.Identity, mProj = Matrix.Identity;
 
         // Meshdata
         protected Buffer vertexBuffer;
@@ -42,6 +47,24 @@ namespace SoundJet
         protected EffectMatrixVariable svWorldViewProjection;
         protected EffectMatrixVariable svWorldView;
         protected EffectMatrixVariable svWorld;
+
+        /// <summary>
+        /// Looked up by semantic, so every name must exist in the effect file.
+        /// </summary>
+        protected EffectMatrixVariable svPerspectiveProjection,
+            svInverseView, svInverseWorldView, svInverseWorld;
+        protected EffectMatrixVariable svWhiteWorldViewProjection, svWhiteWorldView, svWhiteWorld,
+            svWhitePerspectiveProjection,
+            svWhiteInverseView, svWhiteInverseWorldView, svWhiteInverseWorld;        
+        protected EffectResourceVariable svReflectiveMap,
+            svEnvMap;
+        protected EffectVectorVariable svLeftTop, svRightBottom,
+            svLightEnable;
+
+        protected InputLayout layout;
+
+        protected Texture2D envMap;
+        protected ShaderResourceView envMapView;
 
         // RasterizerStates
         protected RasterizerState cullFront;
@@ -70,6 +93,11 @@ namespace SoundJet
         protected EffectScalarVariable svNS;
 
         /// <summary>
+        /// Three entries, one for each light, sent to the shader as a vector.
+        /// </summary>
+        private bool[] lightEnable;
+
+        /// <summary>
         /// Animate the model with the specified time past since
         /// the last update. (Abstract)
         /// </summary>
@@ -89,6 +117,12 @@ namespace SoundJet
             this.device = device;
             this.effect = effect;
             this.uri = uri;
+            // Goes through the property; each array needs at least three elements or
+            // SetLightConstants throws.
+            LightEnable = new bool[] { true, true, true };
+            DefineRasterizerStates();
+            InitializeMatrices();
+            GetShaderVariables();
             this.Initialize();
         }
 
@@ -169,20 +203,146 @@ namespace SoundJet
         }
 
         /// <summary>
-        /// Prepares the technique, vertex layout and index/vertex buffer for the rendering.
+        /// Sets the Reflection texture for the object based on a environment texture.
         /// </summary>
-        /// <param name="technique">The name of the effect technique to use.</param>
-        protected void RenderPreparation(string technique)
-        {
-            // Looks up the named technique and takes only its first pass; passes after pass 0
-            // never run.
-            this.effectTechnique = effect.GetTechniqueByName(technique);
-            this.effectPass = effectTechnique.GetPassByIndex(0);
+        /// <param name="envTexture">Filename of envTexture.</param>
+        public void SetReflectionTexture(String envTexture) {
+            // Each call creates a new texture and view; a failure is only logged.
+            try {
+                this.svReflectiveMap.SetResource(new ShaderResourceView(this.device,
+                    Texture2D.FromFile(this.device, "Textures/" + envTexture + ".png")));
+            }
+            catch (System.Exception e) {
+                System.Console.WriteLine("Environment Textur nicht auffindbar: " + e.Message);
+            }
+        }
 
-            // 16-bit indices, so a mesh may address at most 65536 vertices.
-            this.device.InputAssembler.SetIndexBuffer(this.indexBuffer, SlimDX.DXGI.Format.R16_UInt, 0);
-            // Stride is the managed size of Vertex and must equal the 32 bytes laid out in InitDX.
-            this.device.InputAssembler.SetVertexBuffers(0, new VertexBufferBinding(this.vertexBuffer, Marshal.SizeOf(typeof(Vertex)), 0));
+        /// <summary>
+        /// Unbinds the input layout, vertex and index buffers.
+        /// </summary>
+        public void Draw() {
+            // Clears the pipeline inputs so a model's buffers are not left bound for the next
+            // draw.
+            Device.InputAssembler.InputLayout = null;
+            Device.InputAssembler.SetVertexBuffers(0, null);
+            Device.InputAssembler.SetIndexBuffer(null, Format.R32G32B32A32_Float, 0);
+        }
+
+        /// <summary>
+        /// Defines the wireframe, default culling and custom defined rasterizer states.
+        /// </summary>
+        public void DefineRasterizerStates() {
+            RasterizerStateDescription wireframe_descr = new RasterizerStateDescription();
+            wireframe_descr.CullMode = CullMode.None;
+            wireframe_descr.FillMode = FillMode.Wireframe;
+            // Wireframe does no culling so that back edges stay visible.
+            wireframe = RasterizerState.FromDescription(device, wireframe_descr);
+
+            RasterizerStateDescription back_descr = new RasterizerStateDescription();
+            back_descr.CullMode = CullMode.Back;
+            back_descr.FillMode = FillMode.Solid;
+            cullBack = RasterizerState.FromDescription(device, back_descr);
+
+            RasterizerStateDescription front_descr = new RasterizerStateDescription();
+            front_descr.CullMode = CullMode.Front;
+            front_descr.FillMode = FillMode.Solid;
+            cullFront = RasterizerState.FromDescription(device, front_descr);
+        }
+
+        /// <summary>
+        /// Gets the shader variables out of the effect parameter.
+        /// </summary>
+        private void GetShaderVariables() {
+            this.svWorldViewProjection = this.effect.GetVariableBySemantic("WORLDVIEWPROJECTION").AsMatrix();
+            this.svWorldView = this.effect.GetVariableBySemantic("WORLDVIEW").AsMatrix();
+            this.svWorld = this.effect.GetVariableBySemantic("WORLD").AsMatrix();
+            this.svPerspectiveProjection = this.effect.GetVariableBySemantic("PERSPECTIVE_PROJECTION").AsMatrix();
+            this.svInverseView = this.effect.GetVariableBySemantic("INVERSE_VIEW").AsMatrix();
+            this.svInverseWorldView = this.effect.GetVariableBySemantic("INVERSE_WORLDVIEW").AsMatrix();
+            this.svInverseWorld = this.effect.GetVariableBySemantic("INVERSE_WORLD").AsMatrix();
+
+            this.svWhiteWorldViewProjection = this.effect.GetVariableBySemantic("WHITE_WORLDVIEWPROJECTION").AsMatrix();
+            this.svWhiteWorldView = this.effect.GetVariableBySemantic("WHITE_WORLDVIEW").AsMatrix();
+            this.svWhiteWorld = this.effect.GetVariableBySemantic("WHITE_WORLD").AsMatrix();
+            this.svWhitePerspectiveProjection = this.effect.GetVariableBySemantic("WHITE_PERSPECTIVE_PROJECTION").AsMatrix();
+            this.svWhiteInverseView = this.effect.GetVariableBySemantic("WHITE_INVERSE_VIEW").AsMatrix();
+            this.svWhiteInverseWorldView = this.effect.GetVariableBySemantic("WHITE_INVERSE_WORLDVIEW").AsMatrix();
+            this.svWhiteInverseWorld = this.effect.GetVariableBySemantic("WHITE_INVERSE_WORLD").AsMatrix();
+
+            this.svReflectiveMap = this.effect.GetVariableBySemantic("REFLECTIVEMAP").AsResource();
+            this.svEnvMap = this.effect.GetVariableBySemantic("CUBEENVMAP2D").AsResource();
+
+            this.svLeftTop = this.effect.GetVariableBySemantic("LEFTTOP").AsVector();
+            this.svRightBottom = this.effect.GetVariableBySemantic("RIGHTBOTTOM").AsVector();
+
+            this.svLightEnable = this.effect.GetVariableBySemantic("LIGHTENABLE").AsVector();
+        }
+
+        /// <summary>
+        /// Initializes all model matrices with identity
+        /// </summary>
+        private void InitializeMatrices() {
+            this.mInitial = Matrix.Identity;
+            this.mWorld = Matrix.Identity;
+            this.mView = Matrix.Identity;
+            this.mProj = Matrix.Identity;
+        }
+
+        /// <summary>
+        /// Passes the light enable flags to the shader
+        /// </summary>
+        private void SetLightConstants() {
+            // Each enabled light sets its component to 1; W is always 0.
+            Vector4 temp = new Vector4(0, 0, 0, 0);
+            if (this.lightEnable[0])
+                temp.X = 1.0f;
+            if (this.lightEnable[1])
+                temp.Y = 1.0f;
+            if (this.lightEnable[2])
+                temp.Z = 1.0f;
+            this.svLightEnable.Set(temp);
+        }
+
+        /// <summary>
+        /// Binds the technique's first pass, the raster state, the lights, the input layout and
+        /// both buffers; call it before each DrawIndexed.
+        /// </summary>
+        public void RenderPreparation(string technique) {
+            this.effectTechnique = this.effect.GetTechniqueByName(technique);
+            this.effectPass = this.effectTechnique.GetPassByIndex(0);
+            device.Rasterizer.State = MainWindow.doWireframe ? wireframe : cullBack;
+            SetLightConstants();
+            VertexElement[] elements = new VertexElement[] {
+                new VertexElement("POSITION", 0, Format.R32G32B32_Float, 0, 0, InputClassification.PerVertexData, 0),
+                new VertexElement("NORMAL", 0, Format.R32G32B32_Float, 12, 0, InputClassification.PerVertexData, 0),
+                new VertexElement("TEXCOORD", 0, Format.R32G32_Float, 24, 0, InputClassification.PerVertexData, 0)
+            };
+
+            // A new layout is created on every call because it depends on the input signature of
+            // the chosen pass.
+            layout = new InputLayout(device, this.effectPass.Description.Signature, elements);
+
+            device.InputAssembler.InputLayout = layout;
+            device.InputAssembler.PrimitiveTopology = PrimitiveTopology.TriangleList;
+            // The stride is the size of Vertex, 32 bytes, matching the meshes the subclasses
+            // write.
+            device.InputAssembler.SetVertexBuffers(0, new VertexBufferBinding(this.vertexBuffer, Marshal.SizeOf(typeof(Vertex)), 0));
+            // Indices are 16-bit, so a mesh can address at most 65536 vertices.
+            device.InputAssembler.SetIndexBuffer(this.indexBuffer, Format.R16_UInt, 0);
+        }
+        
+        /// <summary>
+        /// Gets the device of the model
+        /// </summary>
+        public Device Device {
+            get { return device; }
+        }
+        /// <summary>
+        /// Gets or sets which lights are enabled.
+        /// </summary>
+        public bool[] LightEnable {
+            get { return lightEnable; }
+            set { lightEnable = value; }
         }
 
         public Matrix MInitial
