@@ -66,12 +66,12 @@ namespace SoundJet
 
         /// <summary>
         /// Runs on a thread-pool thread, concurrently with Update and Render, which iterate over
-        /// the same list.
+        /// the same list; all three lock it.
         /// </summary>
         private void OnParticleTimer(Object source, ElapsedEventArgs args)
         {
             // The seed mixes the emitter's seed with the tick count so that particles differ.
-            particles.Add(new Particle(randomSeed * Environment.TickCount));
+            lock (particles) particles.Add(new Particle(randomSeed * Environment.TickCount));
             t.Interval = r.Next(10, 100);
 
             // Checked only after adding, with equality, so exactly N particles are created.
@@ -84,7 +84,7 @@ namespace SoundJet
         public override void Update(int timePast)
         {
             // timePast is handed to each particle unchanged.
-            particles.ForEach(p => p.Update(timePast));
+            lock (particles) particles.ForEach(p => p.Update(timePast));
         }
 
         public override void Render(Matrix mView, Matrix mProj)
@@ -99,7 +99,7 @@ namespace SoundJet
 
             svOpacityTexture.SetResource(this.opacityTextureView);
 
-            particles.ForEach(p =>
+            lock (particles) particles.ForEach(p =>
             {
                 Matrix mWorldAdj = p.mWorld;
 
