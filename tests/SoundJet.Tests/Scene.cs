@@ -49,8 +49,11 @@ namespace SoundJet.Tests
         public SwapChain SwapChain { get { return Get<SwapChain>("swapChain"); } }
         public object EffectValue(string name) { return Get<Effect>("effect").GetVariableByName(name).Value; }
 
-        /// <summary>Runs the idle render loop for at least the given time.</summary>
-        public void Run(int milliseconds = 0)
+        /// <summary>
+        /// Runs the idle render loop for at least the given time; the default spans more than one
+        /// 15 ms slice of the PeekMessage stand-in, so frames are drawn.
+        /// </summary>
+        public void Run(int milliseconds = 40)
         {
             MethodInfo idle = typeof(MainWindow).GetMethod("OnApplicationIdle", Any);
             int end = Environment.TickCount + milliseconds;
