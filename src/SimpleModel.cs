@@ -308,6 +308,8 @@ namespace SoundJet
         /// both buffers; call it before each DrawIndexed.
         /// </summary>
         public void RenderPreparation(string technique) {
+            // Looks up the named technique and takes only its first pass; passes after pass 0
+            // never run.
             this.effectTechnique = this.effect.GetTechniqueByName(technique);
             this.effectPass = this.effectTechnique.GetPassByIndex(0);
             device.Rasterizer.State = MainWindow.doWireframe ? wireframe : cullBack;
@@ -337,6 +339,7 @@ namespace SoundJet
         public Device Device {
             get { return device; }
         }
+
         /// <summary>
         /// Gets or sets which lights are enabled.
         /// </summary>

@@ -42,24 +42,20 @@ namespace SoundJet.Tests
         {
             using (Scene scene = new Scene())
             {
-                scene.Key(Keys.P);
-                scene.Run();
-                Matrix view = scene.Get<Matrix>("mView");
-                foreach (Keys key in new[] { Keys.W, Keys.A, Keys.S, Keys.D })
-                {
+                foreach (Keys key in new[] { Keys.W, Keys.W, Keys.A, Keys.S, Keys.D, Keys.D })
                     scene.Key(key);
-                    scene.Key(Keys.P);
-                    scene.Run();
-                    scene.Key(Keys.P);
-                    Assert.NotEqual(view, scene.Get<Matrix>("mView"));
-                    view = scene.Get<Matrix>("mView");
-                }
-                Vector3 before = scene.Get<Vector3>("viewMove");
                 Scene.Raise(scene.Window, "OnMouseWheel", new MouseEventArgs(MouseButtons.None, 0, 0, 0, 120));
-                Assert.Equal(before.Z - 24, scene.Get<Vector3>("viewMove").Z, 3);
+                Assert.Equal(new Vector3(-0.5f, 0, -24.5f), scene.Get<Vector3>("viewMove"));
+                scene.Run();
+                // Without turning, mView is the flight animation moved by viewMove.
+                Matrix view = scene.Get<Matrix>("mView"), flight = scene.Get<Matrix>("mViewAnimation");
+                Assert.Equal(-0.5f, view.M41 - flight.M41, 3);
+                Assert.Equal(-24.5f, view.M43 - flight.M43, 3);
 
                 scene.Drag(MouseButtons.Left, 100, 0);
-                Assert.Equal(-0.2f, scene.Get<float>("viewRotX"), 4);
+                scene.Run();
+                Assert.Equal((float)Math.Cos(-0.2), scene.Get<Matrix>("mView").M11, 4);
+                Assert.Equal(scene.Get<Matrix>("mView"), scene.EffectValue("mView"));
             }
         }
 

@@ -20,6 +20,7 @@ namespace SoundJet.Tests
         private readonly string previousDirectory = Environment.CurrentDirectory;
         public readonly string Folder = Path.Combine(Path.GetTempPath(), "soundjet-" + Guid.NewGuid().ToString("N"));
         public MainWindow Window;
+        private static readonly MethodInfo IdleMethod = typeof(MainWindow).GetMethod("OnApplicationIdle", Any);
 
         /// <param name="prepare">Changes the copied folder before the window starts.</param>
         public Scene(Action<string> prepare = null)
@@ -39,6 +40,9 @@ namespace SoundJet.Tests
             MainWindow.doSound = true;
             MainWindow.doPause = false;
             Window = new MainWindow();
+            // The tests run the idle loop themselves (Run), so Mono's message loops (a message box's
+            // too) must not run it, nor that of an earlier test's window.
+            Application.Idle -= (EventHandler)Delegate.CreateDelegate(typeof(EventHandler), Window, IdleMethod);
             Window.Show();
         }
 
@@ -55,9 +59,8 @@ namespace SoundJet.Tests
         /// </summary>
         public void Run(int milliseconds = 40)
         {
-            MethodInfo idle = typeof(MainWindow).GetMethod("OnApplicationIdle", Any);
             int end = Environment.TickCount + milliseconds;
-            do idle.Invoke(Window, new object[] { null, EventArgs.Empty });
+            do IdleMethod.Invoke(Window, new object[] { null, EventArgs.Empty });
             while (Environment.TickCount < end);
         }
 
