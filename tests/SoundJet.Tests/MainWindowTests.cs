@@ -160,6 +160,8 @@ namespace SoundJet.Tests
                 scene.Run(30);
                 Assert.Equal(frames, scene.SwapChain.PresentCount);
                 Assert.DoesNotContain(scene.Window, Application.OpenForms.Cast<Form>());
+                Assert.True(scene.Device.Disposed);
+                Assert.True(scene.SwapChain.Description.IsWindowed);
                 // Takes Exit's quit message off this thread's queue, for the tests that follow.
                 Application.DoEvents();
             }
