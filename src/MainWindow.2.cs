@@ -37,7 +37,7 @@ namespace SoundJet {
         /// Spectrum magnitude of a full-scale sine (fftSize / 2), the reference the histogram
         /// values are scaled by.
         /// </summary>
-        float power = 512;
+        float power;
 
         XAudio2 xAudio;
         SourceVoice sourceVoice;

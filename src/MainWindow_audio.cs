@@ -21,6 +21,7 @@ namespace SoundJet {
             this.sourceVoice.Start();
 
             this.fftBuffer = new float[this.fftSize / 2];
+            this.power = this.fftSize / 2;
             this.histogramImage = new float[this.width * this.height * 4];
             this.targetImage = new float[this.width * this.height * 4];
             this.intensityImage = new float[this.width * this.height * 4];

@@ -111,8 +111,8 @@ namespace SlimDX.XAudio2
             lock (sync)
             {
                 if (clock.IsRunning || Frames == 0) return;
+                long left = looping ? Frames - playedBeforeStart % Frames : Frames - playedBeforeStart;
                 clock.Start();
-                long left = looping ? Frames - State.SamplesPlayed % Frames : Frames - State.SamplesPlayed;
                 if (left > 0)
                     endTimer = new Timer(OnEnd, null, left * 1000 / Format.SamplesPerSecond, looping ? Frames * 1000 / Format.SamplesPerSecond : Timeout.Infinite);
             }
