@@ -496,7 +496,7 @@ namespace SoundJet
 
         private void UpdateScene(int timePast)
         {
-
+            if (!initialized) return;
             float time = timePast / 1000.0f;
 
             // At 140 units per second, a 16 ms frame moves the frame 2.24 units along z.

@@ -40,10 +40,11 @@ namespace SoundJet.Tests
             MainWindow.doSound = true;
             MainWindow.doPause = false;
             Window = new MainWindow();
-            // The tests run the idle loop themselves (Run), so Mono's message loops (a message box's
-            // too) must not run it, nor that of an earlier test's window.
-            Application.Idle -= (EventHandler)Delegate.CreateDelegate(typeof(EventHandler), Window, IdleMethod);
+            // The window's handler stays on Application.Idle through Show(), so a message box that
+            // OnLoad opens runs it as the program's does. Then the tests run the idle loop
+            // themselves (Run), so Mono's message loops must not run it, nor an earlier window's.
             Window.Show();
+            Application.Idle -= (EventHandler)Delegate.CreateDelegate(typeof(EventHandler), Window, IdleMethod);
         }
 
         public T Get<T>(string field) { return (T)typeof(MainWindow).GetField(field, Any).GetValue(Window); }

@@ -19,6 +19,9 @@ namespace SoundJet.Tests
             Timer closer = new Timer { Interval = 50 };
             closer.Tick += (s, e) =>
             {
+                // The box stays open until the window's own idle handler has run a frame under it.
+                MainWindow window = Application.OpenForms.OfType<MainWindow>().LastOrDefault();
+                if (window == null || (float)Field(window, "frameCount") == 0) return;
                 foreach (Form form in Application.OpenForms.Cast<Form>().Where(f => !(f is MainWindow)).ToList())
                 {
                     // Mono's message box keeps its text in a private field.
@@ -30,6 +33,8 @@ namespace SoundJet.Tests
             using (Scene scene = new Scene(dir => File.Delete(Path.Combine(dir, "Shaders", "main.fx"))))
             {
                 closer.Stop();
+                // The idle loop goes on after the box has closed.
+                scene.Run();
                 Assert.False(scene.Get<bool>("initialized"));
                 Assert.Contains("Error while initializing Direct3D10", message);
                 Assert.Contains("main.fx", message);
