@@ -316,17 +316,22 @@ namespace SoundJet
         }
 
         /// <summary>
-        /// The old back-buffer view must be released before ResizeBuffers. DXGI refuses to resize
-        /// while references to its buffers remain. Does nothing until the device exists, because
-        /// OnResize can fire before OnLoad.
+        /// The old back-buffer view must be unbound and released before ResizeBuffers. DXGI refuses
+        /// to resize while references to its buffers remain. The targets rebuilt below are released
+        /// first. Does nothing until the device exists, because OnResize can fire before OnLoad.
         /// </summary>
         private void ResizeWindow()
         {
             if (device != null)
             {
+                device.OutputMerger.SetTargets((RenderTargetView)null);
                 if (renderTargetView != null) renderTargetView.Dispose();
                 if (depthStencilView != null) depthStencilView.Dispose();
                 if (depthBuffer != null) depthBuffer.Dispose();
+                foreach (IDisposable target in new IDisposable[] { shadowMapRTView, shadowMapView, shadowMapTexture, shadowDepthStencilView, shadowDepthBuffer,
+                    heatHazeRTView, heatHazeView, heatHazeTexture, finalSceneRTView, finalSceneView, finalSceneTexture, bloomRTView, bloomView, bloomTexture,
+                    motionBlurDepthRTView, motionBlurDepthView, motionBlurDepthTexture, blurMaskRTView, blurMaskView, blurMaskTexture })
+                    if (target != null) target.Dispose();
 
 
                 // Buffer count, format and flags repeat the swap chain description.

@@ -63,8 +63,15 @@ namespace SlimDX.DXGI
             Device = device;
         }
 
+        /// <summary>The back buffer handed out last.</summary>
+        internal Direct3D10.Texture2D BackBuffer { get; set; }
+
+        /// <summary>Refused, as DXGI does, while a view of the back buffer is bound to the device.</summary>
         public void ResizeBuffers(int count, int width, int height, Format format, SwapChainFlags flags)
         {
+            Direct3D10.RenderTargetView[] bound = Device.OutputMerger.RenderTargets;
+            if (bound != null && Array.Exists(bound, view => view != null && view.Resource == BackBuffer))
+                throw new InvalidOperationException("ResizeBuffers: the back buffer is still bound to the device");
             description.BufferCount = count;
             description.ModeDescription.Width = width;
             description.ModeDescription.Height = height;

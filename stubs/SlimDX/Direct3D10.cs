@@ -128,11 +128,12 @@ namespace SlimDX.Direct3D10
         public static T FromSwapChain<T>(SwapChain swapChain, int index) where T : Resource
         {
             ModeDescription mode = swapChain.Description.ModeDescription;
-            return (T)(Resource)new Texture2D(swapChain.Device, new Texture2DDescription
+            swapChain.BackBuffer = new Texture2D(swapChain.Device, new Texture2DDescription
             {
                 Width = mode.Width, Height = mode.Height, MipLevels = 1, ArraySize = 1, Format = mode.Format,
                 SampleDescription = new SampleDescription(1, 0), BindFlags = BindFlags.RenderTarget
             });
+            return (T)(Resource)swapChain.BackBuffer;
         }
     }
 

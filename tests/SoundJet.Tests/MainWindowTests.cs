@@ -136,7 +136,14 @@ namespace SoundJet.Tests
         {
             using (Scene scene = new Scene())
             {
+                // After a frame the back buffer is bound; the resize must unbind it and release
+                // the targets it replaces.
+                scene.Run();
+                Texture2D shadowMap = scene.Get<Texture2D>("shadowMapTexture");
+                RenderTargetView finalScene = scene.Get<RenderTargetView>("finalSceneRTView");
                 scene.Window.Size = new System.Drawing.Size(800, 600);
+                Assert.True(shadowMap.Disposed);
+                Assert.True(finalScene.Disposed);
                 Assert.Equal(800, scene.Get<Texture2D>("finalSceneTexture").Description.Width);
                 Assert.Equal(600, scene.SwapChain.Description.ModeDescription.Height);
 
