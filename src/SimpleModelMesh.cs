@@ -61,8 +61,8 @@ namespace SoundJet
             this.svWorldView.SetMatrix(mInitial * mWorld * mView);
             this.svWorld.SetMatrix(mInitial * mWorld);
 
-            // If LoadTexture failed partway, the remaining variables are null and these calls
-            // throw.
+            // If LoadTexture failed partway, the remaining views are null, which unbinds those
+            // textures.
             this.svOpacityTexture.SetResource(this.opacityTextureView);
             this.svNormalTexture.SetResource(this.normalTextureView);
             this.svSpecularTexture.SetResource(this.specularTextureView);
@@ -95,8 +95,8 @@ namespace SoundJet
             DataStream vbuffer = new DataStream(this.numVerts * Marshal.SizeOf(typeof(Vertex)), true, true);
 
             // prepare dimension calculation
-            Vector3 max = new Vector3();
-            Vector3 min = new Vector3();
+            Vector3 max = new Vector3(float.MinValue, float.MinValue, float.MinValue);
+            Vector3 min = new Vector3(float.MaxValue, float.MaxValue, float.MaxValue);
 
             // fill vertex buffer
             foreach (Vertex vertex in mesh.Vertices)
@@ -176,21 +176,23 @@ namespace SoundJet
         private void LoadTexture()
         {
             // All textures share one try block, so a missing file skips the remaining textures
-            // too. The error is only logged.
+            // too. The error is only logged; the shader variables are fetched first, so Render
+            // still runs.
             try
             {
-                // opacit
                 this.svOpacityTexture = this.effect.GetVariableByName("opacityTexture").AsResource();
+                this.svNormalTexture = this.effect.GetVariableByName("normalTexture").AsResource();
+                this.svSpecularTexture = this.effect.GetVariableByName("specularTexture").AsResource();
+
+                // opacit
                 this.opacityTexture = Texture2D.FromFile(this.device, "Textures/" + uri + "_opacity.png");
                 this.opacityTextureView = new ShaderResourceView(this.device, this.opacityTexture);
 
                 // normal
-                this.svNormalTexture = this.effect.GetVariableByName("normalTexture").AsResource();
                 this.normalTexture = Texture2D.FromFile(this.device, "Textures/" + uri + "_normal.png");
                 this.normalTextureView = new ShaderResourceView(this.device, this.normalTexture);
 
                 // specular
-                this.svSpecularTexture = this.effect.GetVariableByName("specularTexture").AsResource();
                 this.specularTexture = Texture2D.FromFile(this.device, "Textures/" + uri + "_specular.png");
                 this.specularTextureView = new ShaderResourceView(this.device, this.specularTexture);
             }

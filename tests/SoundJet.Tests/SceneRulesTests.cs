@@ -120,7 +120,7 @@ namespace SoundJet.Tests
         }
 
         [Fact]
-        public void AMissingTextureIsReportedAndSkipsTheTexturesAfterIt()
+        public void AMissingTextureIsReportedSkipsTheTexturesAfterItAndTheJetStillRenders()
         {
             TextWriter console = Console.Out;
             StringWriter output = new StringWriter();
@@ -133,8 +133,12 @@ namespace SoundJet.Tests
                     Assert.Contains("Textur nicht auffindbar: f22", output.ToString());
                     Assert.NotNull(Field(jet, "opacityTextureView"));
                     Assert.Null(Field(jet, "normalTextureView"));
-                    Assert.Null(Field(jet, "svSpecularTexture"));
+                    Assert.Null(Field(jet, "specularTextureView"));
                     Assert.NotNull(Field(scene.Get<SimpleModel>("terrain"), "specularTextureView"));
+                    // The jet is drawn last, unbinding the terrain's normal texture.
+                    scene.Run();
+                    Assert.True(scene.SwapChain.PresentCount > 0);
+                    Assert.Null(scene.EffectValue("normalTexture"));
                 }
             }
             finally { Console.SetOut(console); }
