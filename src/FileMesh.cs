@@ -20,7 +20,8 @@ namespace SoundJet
         public FileMesh( string fileName )
         {
             // Use the friend FileMeshLoader class to populate the FileMesh
-            FileMeshLoader.Load( this, fileName );
+            if (!FileMeshLoader.Load( this, fileName ))
+                throw new System.IO.IOException("Could not load the mesh " + fileName);
         }
 
         public Vertex[] Vertices

@@ -153,7 +153,7 @@ namespace SoundJet {
             p = vertices[pIndex];
 
             //Texture coordinates
-            if (parameters.Length > 1) {
+            if (parameters.Length > 1 && parameters[1].Length > 0) {
                 int tcIndex = int.Parse(parameters[1]);
                 if (tcIndex < 0) tcIndex = texCoords.Count + tcIndex; else tcIndex--;
                 tc = texCoords[tcIndex];

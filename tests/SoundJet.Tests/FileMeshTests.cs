@@ -26,5 +26,18 @@ namespace SoundJet.Tests
             Assert.Equal(1f, mesh.Vertices[2].TexCoord.Y);
             Assert.Equal(1f, mesh.Vertices[3].Normal.Z);
         }
+
+        [Fact]
+        public void AFaceWithAnEmptyTextureSlotLoadsAndAFileThatFailsThrows()
+        {
+            string path = Path.GetTempFileName();
+            File.WriteAllText(path, "v 0 0 0\nv 1 0 0\nv 0 1 0\nvn 0 0 1\nf 1//1 2//1 3//1\n");
+            FileMesh mesh = new FileMesh(path);
+            File.Delete(path);
+
+            Assert.Single(mesh.Triangles);
+            Assert.Equal(1f, mesh.Vertices[2].Normal.Z);
+            Assert.Throws<IOException>(() => new FileMesh(path));
+        }
     }
 }
