@@ -74,8 +74,8 @@ namespace SoundJet
             lock (particles) particles.Add(new Particle(randomSeed * Environment.TickCount));
             t.Interval = r.Next(10, 100);
 
-            // Checked only after adding, with equality, so exactly N particles are created.
-            if (particles.Count == N)
+            // Checked after adding; overlapping callbacks can pass N, so it stops at N or more.
+            if (particles.Count >= N)
             {
                 t.Stop();
             }
@@ -155,14 +155,15 @@ namespace SoundJet
 
             #region fill index buffer
 
-            // Wound 2-1-0 and 0-3-2, which sets the facing the active cull state keeps.
-            ibuffer.Write((Int16)(2));
+            // Wound 0-1-2 and 2-3-0, clockwise facing the camera, so the back-face culling
+            // RenderPreparation sets keeps them.
+            ibuffer.Write((Int16)(0));
             ibuffer.Write((Int16)(1));
-            ibuffer.Write((Int16)(0));
-
-            ibuffer.Write((Int16)(0));
-            ibuffer.Write((Int16)(3));
             ibuffer.Write((Int16)(2));
+
+            ibuffer.Write((Int16)(2));
+            ibuffer.Write((Int16)(3));
+            ibuffer.Write((Int16)(0));
 
             #endregion
 

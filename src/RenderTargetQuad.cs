@@ -36,6 +36,7 @@ namespace SoundJet {
             // Set opacity texture
             try {
                 svOpacityTexture = effect.GetVariableByName("opacityTexture").AsResource();
+                if (opacityTextureView != null) opacityTextureView.Dispose();
                 opacityTextureView = new ShaderResourceView(device, texture);
             }
             catch (Exception e) {
@@ -116,9 +117,9 @@ namespace SoundJet {
             vertexData.Write(new Vector3());
             vertexData.Write(new Vector2(1, 1));
 
-            //Write Indices
-            indexData.Write((short)2); indexData.Write((short)1); indexData.Write((short)0);
-            indexData.Write((short)0); indexData.Write((short)3); indexData.Write((short)2);
+            //Write Indices, clockwise on screen, so the back-face culling RenderPreparation sets keeps them
+            indexData.Write((short)0); indexData.Write((short)1); indexData.Write((short)2);
+            indexData.Write((short)2); indexData.Write((short)3); indexData.Write((short)0);
             indexData.Position = 0;
             vertexData.Position = 0;
 
