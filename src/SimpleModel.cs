@@ -314,10 +314,10 @@ namespace SoundJet
             this.effectPass = this.effectTechnique.GetPassByIndex(0);
             device.Rasterizer.State = MainWindow.doWireframe ? wireframe : cullBack;
             SetLightConstants();
-            VertexElement[] elements = new VertexElement[] {
-                new VertexElement("POSITION", 0, Format.R32G32B32_Float, 0, 0, InputClassification.PerVertexData, 0),
-                new VertexElement("NORMAL", 0, Format.R32G32B32_Float, 12, 0, InputClassification.PerVertexData, 0),
-                new VertexElement("TEXCOORD", 0, Format.R32G32_Float, 24, 0, InputClassification.PerVertexData, 0)
+            InputElement[] elements = new InputElement[] {
+                new InputElement("POSITION", 0, Format.R32G32B32_Float, 0, 0, InputClassification.PerVertexData, 0),
+                new InputElement("NORMAL", 0, Format.R32G32B32_Float, 12, 0, InputClassification.PerVertexData, 0),
+                new InputElement("TEXCOORD", 0, Format.R32G32_Float, 24, 0, InputClassification.PerVertexData, 0)
             };
 
             // A new layout is created on every call because it depends on the input signature of

@@ -205,24 +205,15 @@ namespace SlimDX.Direct3D10
     public struct InputElement
     {
         public string SemanticName;
-        public int SemanticIndex, AlignedByteOffset, Slot;
+        public int SemanticIndex, AlignedByteOffset, Slot, InstanceDataStepRate;
         public Format Format;
+        public InputClassification Classification;
         public InputElement(string name, int index, Format format, int offset, int slot)
+            : this(name, index, format, offset, slot, InputClassification.PerVertexData, 0) { }
+        public InputElement(string name, int index, Format format, int offset, int slot, InputClassification classification, int stepRate)
         {
             SemanticName = name; SemanticIndex = index; Format = format; AlignedByteOffset = offset; Slot = slot;
-        }
-    }
-
-    public struct VertexElement
-    {
-        public InputElement Element;
-        public InputClassification Classification;
-        public int InstanceDataStepRate;
-        public VertexElement(string name, int index, Format format, int offset, int slot, InputClassification classification, int stepRate)
-        {
-            Element = new InputElement(name, index, format, offset, slot);
-            Classification = classification;
-            InstanceDataStepRate = stepRate;
+            Classification = classification; InstanceDataStepRate = stepRate;
         }
     }
 
@@ -233,8 +224,7 @@ namespace SlimDX.Direct3D10
     {
         public InputElement[] Elements { get; private set; }
         public InputLayout(Device device, InputElement[] elements, ShaderSignature signature) { Elements = elements; }
-        public InputLayout(Device device, ShaderSignature signature, VertexElement[] elements)
-            : this(device, Array.ConvertAll(elements, e => e.Element), signature) { }
+        public InputLayout(Device device, ShaderSignature signature, InputElement[] elements) : this(device, elements, signature) { }
     }
 
     public struct VertexBufferBinding
