@@ -25,7 +25,7 @@ namespace SoundJet
         private float targetScale;
         private float initialScale = 0.5f;
 
-        private Random r;
+        private Random random;
 
         /// <summary>
         /// Constructor for Particle
@@ -35,7 +35,7 @@ namespace SoundJet
         {
             // The seed is fixed per particle, so each particle repeats the same sequence of paths
             // on every run.
-            r = new Random(seed);
+            random = new Random(seed);
             SetTargetOffsets();
         }
 
@@ -81,11 +81,11 @@ namespace SoundJet
         {
             // Ranges: x from -5 to 5, y from -2.5 to 2.5, z from 5 to 20 (moving toward -z),
             // rotation from -50 to 50 radians over the cycle, scale change from -1 to 1.
-            xTargetOffset = (float)this.r.NextDouble() * 10 - 5.0f;
-            yTargetOffset = (float)this.r.NextDouble() * 5 - 2.5f;
-            zTargetOffset = (float)this.r.NextDouble() * 15 + 5.0f;
-            rotationCount = (float)this.r.NextDouble() * 100 - 50;
-            targetScale = (float)r.NextDouble() * 2 - 1;
+            xTargetOffset = (float)this.random.NextDouble() * 10 - 5.0f;
+            yTargetOffset = (float)this.random.NextDouble() * 5 - 2.5f;
+            zTargetOffset = (float)this.random.NextDouble() * 15 + 5.0f;
+            rotationCount = (float)this.random.NextDouble() * 100 - 50;
+            targetScale = (float)random.NextDouble() * 2 - 1;
         }
     }
 }

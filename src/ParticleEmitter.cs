@@ -22,11 +22,11 @@ namespace SoundJet
         /// <summary>
         /// Spawning stops once this many particles exist.
         /// </summary>
-        const int N = 200;
-        Random r = new Random();
+        const int MAX_PARTICLES = 200;
+        Random random = new Random();
         int randomSeed;
 
-        Timer t = new Timer();
+        Timer spawnTimer = new Timer();
 
         EffectScalarVariable svParticleOpacity;
 
@@ -44,9 +44,9 @@ namespace SoundJet
             svParticleOpacity = effect.GetVariableByName("particleOpacity").AsScalar();
 
             // Spawn delay is random, from 10 to 99 ms.
-            t.Interval = r.Next(10, 100);
-            t.Elapsed += new System.Timers.ElapsedEventHandler(OnParticleTimer);
-            t.Start();
+            spawnTimer.Interval = random.Next(10, 100);
+            spawnTimer.Elapsed += new System.Timers.ElapsedEventHandler(OnParticleTimer);
+            spawnTimer.Start();
         }
 
         private void LoadTexture()
@@ -72,12 +72,12 @@ namespace SoundJet
         {
             // The seed mixes the emitter's seed with the tick count so that particles differ.
             lock (particles) particles.Add(new Particle(randomSeed * Environment.TickCount));
-            t.Interval = r.Next(10, 100);
+            spawnTimer.Interval = random.Next(10, 100);
 
-            // Checked after adding; overlapping callbacks can pass N, so it stops at N or more.
-            if (particles.Count >= N)
+            // Checked after adding; overlapping callbacks can pass the limit, so it stops at the limit or more.
+            if (particles.Count >= MAX_PARTICLES)
             {
-                t.Stop();
+                spawnTimer.Stop();
             }
         }
 

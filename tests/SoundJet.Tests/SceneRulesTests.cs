@@ -68,7 +68,7 @@ namespace SoundJet.Tests
             using (Scene scene = new Scene())
             {
                 ParticleEmitter emitter = new ParticleEmitter(scene.Device, scene.Get<Effect>("effect"), "heatHazeHQ", new Vector3(), 1);
-                System.Timers.Timer timer = (System.Timers.Timer)Field(emitter, "t");
+                System.Timers.Timer timer = (System.Timers.Timer)Field(emitter, "spawnTimer");
                 timer.Stop();
                 MethodInfo spawn = typeof(ParticleEmitter).GetMethod("OnParticleTimer", BindingFlags.Instance | BindingFlags.NonPublic);
                 for (int i = 0; i < 199; i++) spawn.Invoke(emitter, new object[] { null, null });
