@@ -20,8 +20,8 @@ namespace SoundJet {
         /// <summary>
         /// Size of the analysis images in texels: one column a frame, one row a frequency bin.
         /// </summary>
-        int width = 1024;
-        int height = 512;
+        int imageWidth = 1024;
+        int imageHeight = 512;
 
         /// <summary>
         /// Samples a channel in one FFT; its spectrum has fftSize / 2 bins, the window of 512.

@@ -22,9 +22,9 @@ namespace SoundJet {
 
             this.fftBuffer = new float[this.fftSize / 2];
             this.power = this.fftSize / 2;
-            this.histogramImage = new float[this.width * this.height * 4];
-            this.targetImage = new float[this.width * this.height * 4];
-            this.intensityImage = new float[this.width * this.height * 4];
+            this.histogramImage = new float[this.imageWidth * this.imageHeight * 4];
+            this.targetImage = new float[this.imageWidth * this.imageHeight * 4];
+            this.intensityImage = new float[this.imageWidth * this.imageHeight * 4];
         }
 
         /// <summary>
@@ -52,26 +52,26 @@ namespace SoundJet {
             int tileOffset = fft.WindowSize / 2;
             // Last tile column that fits the width; with width 1024 and a window of 512 the offset
             // is 256 and the tile index is 3.
-            int tilePosition = (int)Math.Ceiling((double)this.width / tileOffset) - 1;
+            int tilePosition = (int)Math.Ceiling((double)this.imageWidth / tileOffset) - 1;
             for (int i = 0; i < 2; ++i) {
                 fft.Calculate(dspResult.OutputMatrix[i], 0);
 
                 //Frequency texture
-                this.histogramImage[(tilePosition * tileOffset + fft.WindowOffset) * 4 + i] = this.height - fft.WindowOffset - 1;
+                this.histogramImage[(tilePosition * tileOffset + fft.WindowOffset) * 4 + i] = this.imageHeight - fft.WindowOffset - 1;
                 for (int j = 0; j < fft.WindowSize; ++j) {
-                    this.histogramImage[j * width * 4 + (tilePosition * tileOffset + fft.WindowOffset) * 4 + i]
-                        = (float)Math.Max(Math.Min(fftBuffer[j] * ((j + 1) / 8.0f) * height * 200 / this.power, 255), 0);
+                    this.histogramImage[j * imageWidth * 4 + (tilePosition * tileOffset + fft.WindowOffset) * 4 + i]
+                        = (float)Math.Max(Math.Min(fftBuffer[j] * ((j + 1) / 8.0f) * imageHeight * 200 / this.power, 255), 0);
                 }
                 //Target texture
-                int intensityTileSize = (int)Math.Ceiling((double)this.width / (fftSize / 2));
+                int intensityTileSize = (int)Math.Ceiling((double)this.imageWidth / (fftSize / 2));
                 for (int j = 0; j < intensityTileSize; ++j) {
                     // Only the current tile column and the last column are written each frame.
-                    if (j == (tilePosition / 4) || j == ((int)Math.Ceiling((double)this.width / intensityTileSize) - 1)) {
+                    if (j == (tilePosition / 4) || j == ((int)Math.Ceiling((double)this.imageWidth / intensityTileSize) - 1)) {
                         // The row wraps within a quarter of the height.
-                        targetImage[j * height * 4 + i] = ((j == (tilePosition / 4)) ? fft.WindowOffset : this.height - 1) % (this.height/4);
-                        intensityImage[j * height * 4 + i] = 0;
+                        targetImage[j * imageHeight * 4 + i] = ((j == (tilePosition / 4)) ? fft.WindowOffset : this.imageHeight - 1) % (this.imageHeight/4);
+                        intensityImage[j * imageHeight * 4 + i] = 0;
                         for (int k = 0; k < fft.WindowSize; ++k) {
-                            intensityImage[j * height * 4 + i] += this.fftBuffer[k];
+                            intensityImage[j * imageHeight * 4 + i] += this.fftBuffer[k];
                         }
                     }
                 }

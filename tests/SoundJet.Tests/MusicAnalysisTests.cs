@@ -13,7 +13,7 @@ namespace SoundJet.Tests
         private static int PeakRow(Scene scene, int channel)
         {
             float[] image = scene.Get<float[]>("histogramImage");
-            int width = scene.Get<int>("width");
+            int width = scene.Get<int>("imageWidth");
             int column = 3 * 256 + scene.Get<FastFourierTransform>("fft").WindowOffset;
             int peak = 0;
             for (int row = 1; row < 512; row++)
