@@ -65,8 +65,7 @@ namespace SoundJet {
 
             // The decimal separator is forced to "." so that OBJ numbers parse the same under any
             // locale.
-            CultureInfo ci = CultureInfo.InstalledUICulture;
-            nfi = (NumberFormatInfo)ci.NumberFormat.Clone();
+            nfi = (NumberFormatInfo)CultureInfo.InstalledUICulture.NumberFormat.Clone();
             nfi.NumberDecimalSeparator = ".";
 
             for (string line = textReader.ReadLine(); line != null; line = textReader.ReadLine()) {

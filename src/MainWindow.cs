@@ -477,7 +477,7 @@ namespace SoundJet
 
                 // A 60 degree vertical field of view with near plane 1 and far plane 2500. For
                 // example 1024x768 gives an aspect of 1.333.
-                mProj = Matrix.PerspectiveFovLH((float)(Math.PI / 3.0), (float)this.Width / (float)this.Height, 1, 2500);
+                mProj = Matrix.PerspectiveFovLH((float)(Math.PI / 3.0), (float)this.Width / this.Height, 1, 2500);
             }
         }
 

@@ -101,8 +101,6 @@ namespace SoundJet
 
             lock (particles) particles.ForEach(p =>
             {
-                Matrix mWorldAdj = p.mWorld;
-
                 // Billboarding
                 mView.M11 = 1.0f;
                 mView.M12 = 0.0f;
@@ -111,9 +109,9 @@ namespace SoundJet
                 mView.M22 = 1.0f;
                 mView.M23 = 0.0f;
 
-                svWorldViewProjection.SetMatrix(mWorldAdj * mInitial * mWorld * mView * mProj);
-                svWorldView.SetMatrix(mWorldAdj * mInitial * mWorld * mView);
-                svWorld.SetMatrix(mWorldAdj * mInitial * mWorld);
+                svWorldViewProjection.SetMatrix(p.mWorld * mInitial * mWorld * mView * mProj);
+                svWorldView.SetMatrix(p.mWorld * mInitial * mWorld * mView);
+                svWorld.SetMatrix(p.mWorld * mInitial * mWorld);
                 svParticleOpacity.Set(p.opacity);
 
                 effectPass.Apply();

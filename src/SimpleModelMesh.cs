@@ -99,10 +99,8 @@ namespace SoundJet
             Vector3 min = new Vector3(float.MaxValue, float.MaxValue, float.MaxValue);
 
             // fill vertex buffer
-            foreach (Vertex vertex in mesh.Vertices)
+            foreach (Vertex v in mesh.Vertices)
             {
-                Vertex v = (Vertex)vertex;
-
                 // Write order must match the layout offsets: position, normal, then texcoord.
                 vbuffer.Write(v.Position);
                 vbuffer.Write(v.Normal);
