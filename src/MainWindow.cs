@@ -113,9 +113,6 @@ namespace SoundJet
         RenderTargetQuad rtDebug;
         RenderTargetQuad rtFullScene;
 
-        /// <summary>
-        /// Also written out literally in UpdateScene for the light position. Keep the two in step.
-        /// </summary>
         Matrix mInitialF22Offset = Matrix.Translation(0, -2, 15);
         Matrix mViewAnimation = Matrix.Identity;
         Matrix lookAtDebug = Matrix.LookAtLH(new Vector3(0, 1000, 0), new Vector3(0, 0, 15), new Vector3(0, 1, 0));
@@ -334,8 +331,8 @@ namespace SoundJet
                     if (target != null) target.Dispose();
 
 
-                // Buffer count, format and flags repeat the swap chain description.
-                swapChain.ResizeBuffers(1, this.Width, this.Height, SlimDX.DXGI.Format.R8G8B8A8_UNorm, SlimDX.DXGI.SwapChainFlags.AllowModeSwitch);
+                // Format and flags repeat the swap chain description.
+                swapChain.ResizeBuffers(swapChainDesc.BufferCount, this.Width, this.Height, SlimDX.DXGI.Format.R8G8B8A8_UNorm, SlimDX.DXGI.SwapChainFlags.AllowModeSwitch);
                 backBuffer = SlimDX.Direct3D10.Resource.FromSwapChain<Texture2D>(swapChain, 0);
 
                 renderTargetView = new SlimDX.Direct3D10.RenderTargetView(device, backBuffer);
@@ -518,7 +515,7 @@ namespace SoundJet
             this.terrain.ViewPos = Vector3.TransformCoordinate(viewPos, mViewAnimation);
 
             // Light does animate
-            this.mLight = Matrix.LookAtLH(Vector3.TransformCoordinate((lightPos + new Vector3(0, -2, 15)), mViewAnimationInv), Vector3.TransformCoordinate((lightTarget + new Vector3(0, -2, 15)), mViewAnimationInv), upVector);
+            this.mLight = Matrix.LookAtLH(Vector3.TransformCoordinate(Vector3.TransformCoordinate(lightPos, mInitialF22Offset), mViewAnimationInv), Vector3.TransformCoordinate(Vector3.TransformCoordinate(lightTarget, mInitialF22Offset), mViewAnimationInv), upVector);
             svMLight.SetMatrix(mLight);
 
             this.engineHeatLeft.Update(timePast);
