@@ -293,14 +293,14 @@ namespace SoundJet
         /// </summary>
         private void SetLightConstants() {
             // Each enabled light sets its component to 1; W is always 0.
-            Vector4 temp = new Vector4(0, 0, 0, 0);
+            Vector4 enabled = new Vector4(0, 0, 0, 0);
             if (this.lightEnable[0])
-                temp.X = 1.0f;
+                enabled.X = 1.0f;
             if (this.lightEnable[1])
-                temp.Y = 1.0f;
+                enabled.Y = 1.0f;
             if (this.lightEnable[2])
-                temp.Z = 1.0f;
-            this.svLightEnable.Set(temp);
+                enabled.Z = 1.0f;
+            this.svLightEnable.Set(enabled);
         }
 
         /// <summary>
