@@ -60,7 +60,7 @@ namespace SoundJet {
                 this.histogramImage[(tilePosition * tileOffset + fft.WindowOffset) * 4 + i] = this.imageHeight - fft.WindowOffset - 1;
                 for (int j = 0; j < fft.WindowSize; ++j) {
                     this.histogramImage[j * imageWidth * 4 + (tilePosition * tileOffset + fft.WindowOffset) * 4 + i]
-                        = (float)Math.Max(Math.Min(fftBuffer[j] * ((j + 1) / 8.0f) * imageHeight * 200 / this.power, 255), 0);
+                        = Math.Max(Math.Min(fftBuffer[j] * ((j + 1) / 8.0f) * imageHeight * 200 / this.power, 255), 0);
                 }
                 //Target texture
                 int intensityTileSize = (int)Math.Ceiling((double)this.imageWidth / (fftSize / 2));
