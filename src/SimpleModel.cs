@@ -9,20 +9,28 @@ using Buffer = SlimDX.Direct3D10.Buffer;
 namespace SoundJet
 {
     /// <summary>
+    /// Super class for simple models.
     /// Base for everything drawn with the shared effect. The constructor runs Initialize, so the
     /// effect must already contain the "standard" technique and the matrix, light and material
     /// variables looked up here.
     /// </summary>
     public abstract class SimpleModel
     {
+        /// <summary>
+        /// Identifier of .obj model
+        /// </summary>
         public string uri;
 
         // Effect
         protected string stdTechnique = "standard";
 
         // Transformation
+        /// <summary>
+        /// The device and effect are shared, so models must not dispose them.
+        /// </summary>
         protected Device device;
         /// <summary>
+        /// Base scale, position and rotation
         /// Model-space correction applied before mWorld in every world matrix; subclasses adjust it
         /// in their constructors.
         /// </summary>
@@ -72,8 +80,14 @@ namespace SoundJet
         protected RasterizerState wireframe;
 
         // Render data
+        /// <summary>
+        /// Amount of vertices
+        /// </summary>
         protected int numVerts;
         protected int numTriangles;
+        /// <summary>
+        /// Amount of indices
+        /// </summary>
         protected int numIndices;
 
         // Lightining
@@ -103,7 +117,22 @@ namespace SoundJet
         /// </summary>
         /// <param name="time">The timespan past</param>
         public abstract void Update(int time);
+
+        /// <summary>
+        /// Abstract method - implemented in inheritated classes
+        /// Renders the Model
+        /// </summary>
+        /// <param name="mView">View Matrix</param>
+        /// <param name="mProj">Projection Matrix</param>
         public abstract void Render(Matrix mView, Matrix mProj);
+
+        /// <summary>
+        /// Abstract method - implemented in inheritated classes
+        /// Renders the Model
+        /// </summary>
+        /// <param name="mView">View Matrix</param>
+        /// <param name="mProj">Projection Matrix</param>
+        /// <param name="techniqueName">Technique name</param>
         public abstract void Render(Matrix mView, Matrix mProj, string techniqueName);
 
         /// <summary>
